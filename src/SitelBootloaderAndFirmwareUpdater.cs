@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Threading;
 using System.IO;
 
-using FenlarioUsbApi;
+using JabraUsbApi;
 using SitelHidFwuWrapper;
 
 using System.Diagnostics;
@@ -47,7 +47,7 @@ namespace FwuInterface
         private readonly string bootloaderLoaderHexFilename;
         private readonly string bootloaderHexFilename;
         
-        private IFenlarioHidDevice device;
+        private IJabraHidDevice device;
         private string buildVectorFilename;
         private string firmwareFilename;
         private string unzipTempFolder;
@@ -156,7 +156,7 @@ namespace FwuInterface
             get { return lastSitelErrorCode; }
         }
 
-        internal SitelBootloaderAndFirmwareUpdater( IFenlarioHidDevice device,
+        internal SitelBootloaderAndFirmwareUpdater( IJabraHidDevice device,
                                                     string buildVectorFilename)
         {
             this.device = device;
@@ -172,7 +172,7 @@ namespace FwuInterface
             this.bootloaderHexFilename = BuildVectorInfo.FirmwareFiles[BuildVectorInfo.TargetID.Bootloader].Filename;
         }
 
-        internal SitelBootloaderAndFirmwareUpdater( IFenlarioHidDevice device,
+        internal SitelBootloaderAndFirmwareUpdater( IJabraHidDevice device,
                                                     int bootloaderLoaderPid,
                                                     string buildVectorFilename,
                                                     string bootloaderLoaderHexFilename,
@@ -1135,7 +1135,7 @@ namespace FwuInterface
         /// <summary>
         /// No check is made after the update, and this always returns true.
         /// </summary>
-        public bool OnDeviceAttachedAfterUpdate(IFenlarioHidDevice device)
+        public bool OnDeviceAttachedAfterUpdate(IJabraHidDevice device)
         {
             return true;
         }
