@@ -1280,6 +1280,7 @@ namespace FwuInterface
                                         ProgressChanged(0, FirmwareUpdateProgressStatus.ErrorDuringUpdate, true, "Bluetooth target not present");
                                     }
                                     EnterStateAsync(State.FAILED);
+                                    return;
                                 }
                             }
                         }
@@ -1689,6 +1690,7 @@ namespace FwuInterface
                             ProgressChanged(0, FirmwareUpdateProgressStatus.ErrorDuringUpdate, true, "Bluetooth target not present");
                         }
                         EnterStateAsync(State.FAILED);
+                        return;
                     }
                 }
             }

@@ -197,6 +197,23 @@ namespace FwuInterface.Tests
                 Assert.Equal((int)Status.StatusUpdTargetNotSupported, updater.LibraryErrorCode);
                 Assert.Equal(new[] { "TARGET_CRADLE 0x1020 base.bin 8" }, headset.Writes);
             }
+            headset.Unplug();
+
+            // A bluecore subtarget that the headset lacks ends the update before it is written
+            headset = PlugIn(PerPidHeadset + "lacks TARGET_DSP_EXT\n");
+            string package = Package(PerPidManifest.Replace("TargetName='headset'", "TargetName='headset' SubtargetName='bluecore'"));
+            using (SitelFirmwareUpdater updater = new SitelFirmwareUpdater(headset, package))
+            {
+                List<string> messages = new List<string>();
+                updater.ProgressChanged += delegate(int percent, FirmwareUpdateProgressStatus status, bool completed, string message)
+                {
+                    messages.Add(message);
+                };
+
+                AssertLast(Run(updater), FirmwareUpdateProgressStatus.ErrorDuringUpdate, "Bluetooth target not present");
+                Thread.Sleep(2000);
+                Assert.Equal("Bluetooth target not present", messages[messages.Count - 1]);
+            }
         }
 
         [Fact]
