@@ -151,17 +151,17 @@ namespace SitelHidFwuWrapper
         public bool FirmwareUpdate(Target target, string filename)
         {
             StandInHeadset headset = device;
+            if (headset == null)
+            {
+                return false;
+            }
+
             byte[] image;
             try
             {
                 image = File.ReadAllBytes(filename);
             }
             catch (Exception)
-            {
-                return false;
-            }
-
-            if (headset == null)
             {
                 return false;
             }
