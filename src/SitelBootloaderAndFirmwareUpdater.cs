@@ -166,10 +166,13 @@ namespace FwuInterface
 
             Initialize();
 
-            // These values come from the build vector that Initialize loaded.
-            this.bootloaderLoaderPid = BuildVectorInfo.BootloaderLoaderPid;
-            this.bootloaderLoaderHexFilename = BuildVectorInfo.FirmwareFiles[BuildVectorInfo.TargetID.BootloaderLoader].Filename;
-            this.bootloaderHexFilename = BuildVectorInfo.FirmwareFiles[BuildVectorInfo.TargetID.Bootloader].Filename;
+            // These values come from the build vector that Initialize loaded, when it loaded one.
+            if (preconditionStatus == PreconditionStatusCode.OK)
+            {
+                this.bootloaderLoaderPid = BuildVectorInfo.BootloaderLoaderPid;
+                this.bootloaderLoaderHexFilename = BuildVectorInfo.FirmwareFiles[BuildVectorInfo.TargetID.BootloaderLoader].Filename;
+                this.bootloaderHexFilename = BuildVectorInfo.FirmwareFiles[BuildVectorInfo.TargetID.Bootloader].Filename;
+            }
         }
 
         internal SitelBootloaderAndFirmwareUpdater( IJabraHidDevice device,
@@ -224,9 +227,12 @@ namespace FwuInterface
 
             Initialize();
 
-            this.bootloaderLoaderPid = BuildVectorInfo.BootloaderLoaderPid;
-            this.bootloaderLoaderHexFilename = BuildVectorInfo.FirmwareFiles[BuildVectorInfo.TargetID.BootloaderLoader].Filename;
-            this.bootloaderHexFilename = BuildVectorInfo.FirmwareFiles[BuildVectorInfo.TargetID.Bootloader].Filename;
+            if (preconditionStatus == PreconditionStatusCode.OK)
+            {
+                this.bootloaderLoaderPid = BuildVectorInfo.BootloaderLoaderPid;
+                this.bootloaderLoaderHexFilename = BuildVectorInfo.FirmwareFiles[BuildVectorInfo.TargetID.BootloaderLoader].Filename;
+                this.bootloaderHexFilename = BuildVectorInfo.FirmwareFiles[BuildVectorInfo.TargetID.Bootloader].Filename;
+            }
         }
 
         public bool StartUpdate()

@@ -97,6 +97,8 @@ namespace FwuInterface.Tests
             SitelBootloaderAndFirmwareUpdater updater = new SitelBootloaderAndFirmwareUpdater(other, 0x02FD, package, "loader.hex", "bootloader.hex");
             Assert.Equal(PreconditionStatusCode.INVALID_HEADSET, updater.PreconditionStatus);
             Assert.False(updater.StartUpdate());
+            updater = new SitelBootloaderAndFirmwareUpdater(other, package);
+            Assert.Equal(PreconditionStatusCode.INVALID_HEADSET, updater.PreconditionStatus);
 
             updater = new SitelBootloaderAndFirmwareUpdater(PlugIn(Headset), 0x02FD, package, "missing.hex", "missing.hex");
             Assert.Equal(PreconditionStatusCode.OK, updater.PreconditionStatus);
