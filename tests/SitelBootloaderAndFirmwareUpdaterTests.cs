@@ -63,13 +63,7 @@ namespace FwuInterface.Tests
             StandInHeadset unplugged = PlugIn(Headset);
             using (SitelBootloaderAndFirmwareUpdater updater = new SitelBootloaderAndFirmwareUpdater(unplugged, package))
             {
-                updater.ProgressChanged += delegate(int percent, FirmwareUpdateProgressStatus status, bool completed, string message)
-                {
-                    if (message.StartsWith("Writing"))
-                    {
-                        unplugged.Unplug();
-                    }
-                };
+                UnplugWhenWriting(updater, unplugged);
                 AssertLast(Run(updater), FirmwareUpdateProgressStatus.DeviceRemoved, "Device removed");
                 Assert.Empty(unplugged.Writes);
             }

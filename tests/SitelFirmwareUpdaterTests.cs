@@ -222,13 +222,7 @@ namespace FwuInterface.Tests
             StandInHeadset headset = PlugIn(PerPidHeadset);
             using (SitelFirmwareUpdater updater = new SitelFirmwareUpdater(headset, Package(PerPidManifest)))
             {
-                updater.ProgressChanged += delegate(int percent, FirmwareUpdateProgressStatus status, bool completed, string message)
-                {
-                    if (message.StartsWith("Writing"))
-                    {
-                        headset.Unplug();
-                    }
-                };
+                UnplugWhenWriting(updater, headset);
 
                 AssertLast(Run(updater), FirmwareUpdateProgressStatus.FirmwareDeviceRemovedWhileUpdateMode, "Device removed");
                 Assert.Empty(headset.Writes);

@@ -92,6 +92,20 @@ namespace FwuInterface.Tests
             }
         }
 
+        /// <summary>
+        /// Unplugs the headset when the updater reports that it is writing.
+        /// </summary>
+        protected static void UnplugWhenWriting(IFirmwareUpdater updater, StandInHeadset headset)
+        {
+            updater.ProgressChanged += delegate(int percent, FirmwareUpdateProgressStatus status, bool completed, string message)
+            {
+                if (message.StartsWith("Writing"))
+                {
+                    headset.Unplug();
+                }
+            };
+        }
+
         protected static void AssertLast(List<Report> reports, FirmwareUpdateProgressStatus status, string message)
         {
             Report last = reports[reports.Count - 1];
