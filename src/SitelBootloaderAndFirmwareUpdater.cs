@@ -238,10 +238,10 @@ namespace FwuInterface
         public bool StartUpdate()
         {
             // An instance runs at most one update. Cleanup sets buildVectorFilename to null, so
-            // any second call, or a call after a failed Initialize, fails here.
+            // a second call fails here, or below with the status of a precondition that was not met.
             if (currentMainFlowState != MainFlowState.IDLE ||
                 currentState != State.READY ||
-                buildVectorFilename == null)
+                (buildVectorFilename == null && preconditionStatus == PreconditionStatusCode.OK))
             {
                 preconditionStatus = PreconditionStatusCode.WRONG_STATE;
                 RaiseProgressChanged( 0,
@@ -1190,7 +1190,7 @@ namespace FwuInterface
                     timerDetectDevice = null;
                 }
 
-                // Clearing buildVectorFilename makes any later StartUpdate fail its state check.
+                // Clearing buildVectorFilename makes any later StartUpdate fail.
                 device = null;
 
                 buildVectorFilename = null;

@@ -978,7 +978,13 @@ namespace FwuInterface
                                         deviceBlueCoreFirmwareVersion = null;
                                     }
 
-                                    BuildVectorInfo.FirmwareInfo dectInfo = buildVector.FirmwareFiles[BuildVectorInfo.TargetID.Dect];
+                                    BuildVectorInfo.FirmwareInfo dectInfo;
+                                    if (!buildVector.FirmwareFiles.TryGetValue(BuildVectorInfo.TargetID.Dect, out dectInfo))
+                                    {
+                                        preconditionStatus = PreconditionStatusCode.MissingInformationInFirmwareFile;
+                                        Cleanup();
+                                        return;
+                                    }
                                     if ((deviceBlueCoreFirmwareVersion == null) || ((dectInfo != null) && (dectInfo.Version.CompareTo(deviceBlueCoreFirmwareVersion) != 0)))
                                     {
                                         updateTargetStack.Push(new UpdateTarget(Target.TARGET_FW_DECT,
@@ -1002,7 +1008,13 @@ namespace FwuInterface
                                         deviceBlueCoreFirmwareVersion = null;
                                     }
 
-                                    BuildVectorInfo.FirmwareInfo bluecoreInfo = buildVector.FirmwareFiles[BuildVectorInfo.TargetID.General];
+                                    BuildVectorInfo.FirmwareInfo bluecoreInfo;
+                                    if (!buildVector.FirmwareFiles.TryGetValue(BuildVectorInfo.TargetID.General, out bluecoreInfo))
+                                    {
+                                        preconditionStatus = PreconditionStatusCode.MissingInformationInFirmwareFile;
+                                        Cleanup();
+                                        return;
+                                    }
                                     if ((deviceBlueCoreFirmwareVersion == null) || ((bluecoreInfo != null) && (bluecoreInfo.Version.CompareTo(deviceBlueCoreFirmwareVersion) != 0)))
                                     {
                                         updateTargetStack.Push(new UpdateTarget(Target.TARGET_BT_STACK,
@@ -1262,7 +1274,6 @@ namespace FwuInterface
                                 {
                                     // This is a special case where the file may contain multiple BT
                                     // images but we only want to write one of them. Skip it and proceed with the next.
-                                    currentUpdateTarget = updateTargetStack.Pop();
                                     // The skipped image no longer counts toward the total, so the
                                     // remaining targets still reach 100 percent.
                                     totalDownloads--;
@@ -1272,6 +1283,7 @@ namespace FwuInterface
                                         EnterStateAsync(State.COMPLETED);
                                         return;
                                     }
+                                    currentUpdateTarget = updateTargetStack.Pop();
                                 }
                                 else
                                 {
@@ -1675,13 +1687,12 @@ namespace FwuInterface
                     {
                         // This is a special case where the file may contain multiple BT
                         // images but we only want to write one of them. Skip it and proceed with the next.
-                        currentUpdateTarget = updateTargetStack.Pop();
-
                         if (updateTargetStack.Count == 0)
                         {
                             EnterStateAsync(State.COMPLETED);
                             return;
                         }
+                        currentUpdateTarget = updateTargetStack.Pop();
                     }
                     else
                     {

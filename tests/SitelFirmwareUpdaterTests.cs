@@ -197,22 +197,63 @@ namespace FwuInterface.Tests
                 Assert.Equal((int)Status.StatusUpdTargetNotSupported, updater.LibraryErrorCode);
                 Assert.Equal(new[] { "TARGET_CRADLE 0x1020 base.bin 8" }, headset.Writes);
             }
-            headset.Unplug();
 
-            // A bluecore subtarget that the headset lacks ends the update before it is written
-            headset = PlugIn(PerPidHeadset + "lacks TARGET_DSP_EXT\n");
-            string package = Package(PerPidManifest.Replace("TargetName='headset'", "TargetName='headset' SubtargetName='bluecore'"));
-            using (SitelFirmwareUpdater updater = new SitelFirmwareUpdater(headset, package))
+            // A bluecore subtarget that the headset lacks ends the update before it is written,
+            // whether it is the first target written or a later one
+            foreach (string[] target in new[] { new[] { "base", "TARGET_CRADLE" }, new[] { "headset", "TARGET_DSP_EXT" } })
             {
-                List<string> messages = new List<string>();
-                updater.ProgressChanged += delegate(int percent, FirmwareUpdateProgressStatus status, bool completed, string message)
+                headset.Unplug();
+                headset = PlugIn(PerPidHeadset + "lacks " + target[1] + "\n");
+                string package = Package(PerPidManifest.Replace(
+                    "TargetName='" + target[0] + "'", "TargetName='" + target[0] + "' SubtargetName='bluecore'"));
+                using (SitelFirmwareUpdater updater = new SitelFirmwareUpdater(headset, package))
                 {
-                    messages.Add(message);
-                };
+                    List<string> messages = new List<string>();
+                    updater.ProgressChanged += delegate(int percent, FirmwareUpdateProgressStatus status, bool completed, string message)
+                    {
+                        messages.Add(message);
+                    };
 
-                AssertLast(Run(updater), FirmwareUpdateProgressStatus.ErrorDuringUpdate, "Bluetooth target not present");
-                Thread.Sleep(2000);
-                Assert.Equal("Bluetooth target not present", messages[messages.Count - 1]);
+                    AssertLast(Run(updater), FirmwareUpdateProgressStatus.ErrorDuringUpdate, "Bluetooth target not present");
+                    Thread.Sleep(2000);
+                    Assert.Equal("Bluetooth target not present", messages[messages.Count - 1]);
+                }
+            }
+        }
+
+        [Fact]
+        public void BluetoothBootImageIsSkippedWhenTheDualImageModeHasNoBluetoothCore()
+        {
+            string package = Package("<BuildVector Version='3.0.0'><UsbPid>0x1040</UsbPid>" +
+                "<Firmware Target='General' File='dsp.bin' Version='3.0.0' TargetName='headset' />" +
+                "<Firmware Target='Bluecore' File='bt.bin' Version='1.1.0' SubtargetName='bluecore' />" +
+                "<Firmware Target='Cradle' File='base.bin' Version='1.3.0' TargetName='base' /></BuildVector>");
+            string noBluetoothCore = "param 2 int 0x1040\nparam BLUE_CORE_FW_VERSION string 1.0.0\n" +
+                "param GN_CRADLE_FW_VERSION_BYTES bytes 0 c\nlacks TARGET_BT_BOOT_FW\n";
+
+            // Out of date: the boot image alone, written first; then after the cradle, last or before the DSP
+            string[] headsets =
+            {
+                "firmware 3.0.0\n",
+                "firmware 3.0.0\nparam CRADLE_FW_VERSION string 1.2.0\n",
+                "firmware 2.0.0\nparam CRADLE_FW_VERSION string 1.2.0\n"
+            };
+            string[][] writes =
+            {
+                new string[0],
+                new[] { "TARGET_CRADLE 0x1040 base.bin 8" },
+                new[] { "TARGET_CRADLE 0x1040 base.bin 8", "TARGET_DSP 0x1040 dsp.bin 7" }
+            };
+            for (int i = 0; i < headsets.Length; i++)
+            {
+                StandInHeadset headset = PlugIn(headsets[i] + noBluetoothCore);
+                using (SitelFirmwareUpdater updater = new SitelFirmwareUpdater(headset, package))
+                {
+                    updater.SkipSubtargetUpdateIfUpToDate = true;
+                    AssertLast(Run(updater), FirmwareUpdateProgressStatus.UpdateCompleted, "Update completed");
+                    Assert.Equal(writes[i], headset.Writes);
+                }
+                headset.Unplug();
             }
         }
 
