@@ -207,7 +207,7 @@ namespace FwuInterface
             /* Add update target for the language pack if found for the specified regionCode, applicable for
              * the device and not up to date */
             BuildVectorInfo.LanguagePackInfo languagePackInfo;
-            if (device.IsParameterSupported(5024) &&
+            if (device.IsParameterSupported(Parameters.LANGUAGE_REGION) &&
                 buildVectorInfo.LanguagePacks.TryGetValue(regionCode, out languagePackInfo))
             {
                 if (languagePackInfo.SitelHidFwuTargetId == -1 ||
@@ -231,7 +231,7 @@ namespace FwuInterface
                 try
                 {
                     installedRegionCode = device.GetIntegerParameter(
-                        5024, languagePackInfo.TargetGnpAddress);
+                        Parameters.LANGUAGE_REGION, languagePackInfo.TargetGnpAddress);
                 }
                 catch (Exception e)
                 {
@@ -242,7 +242,7 @@ namespace FwuInterface
 
                 try
                 {
-                    Version installedVersion = new Version(device.GetStringParameter(5025,
+                    Version installedVersion = new Version(device.GetStringParameter(Parameters.LANGUAGE_PACK_VERSION,
                         languagePackInfo.TargetGnpAddress));
                     if (installedVersion.CompareTo(languagePackInfo.LanguagePackVersion) != 0 ||
                         installedRegionCode != regionCode)

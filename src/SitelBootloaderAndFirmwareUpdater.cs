@@ -435,11 +435,11 @@ namespace FwuInterface
 
             if (device != null)
             {
-                // Read device PID here since parameter 2 is different for regular, OTA and CC mode.
+                // Read device PID here since FIRMWARE_UPDATE_MODE_USB_PRODUCT_ID is different for regular, OTA and CC mode.
                 try
                 {
-                    // Parameter 2 gives the update-mode PID that this device will use.
-                    fwUpdateModePid = device.GetIntegerParameter(2);
+                    // FIRMWARE_UPDATE_MODE_USB_PRODUCT_ID gives the update-mode PID that this device will use.
+                    fwUpdateModePid = device.GetIntegerParameter(Parameters.FIRMWARE_UPDATE_MODE_USB_PRODUCT_ID);
                 }
                 catch (Exception)
                 {

@@ -283,7 +283,7 @@ namespace FwuInterface
                 preconditionStatus = PreconditionStatusCode.Busy;
                 if (ProgressChanged != null)
                 {
-                    ProgressChanged(0, 0, true, "New instance required to start firmware update again");
+                    ProgressChanged(0, FirmwareUpdateProgressStatus.ReportStatus, true, "New instance required to start firmware update again");
                 }
                 Cleanup();
                 return false;
@@ -333,7 +333,7 @@ namespace FwuInterface
                                     preconditionStatus = PreconditionStatusCode.CradleNotPresent;
                                     if (ProgressChanged != null)
                                     {
-                                        ProgressChanged(0, 0, true, "Region not found in build vector");
+                                        ProgressChanged(0, FirmwareUpdateProgressStatus.ReportStatus, true, "Region not found in build vector");
                                     }
                                     Cleanup();
                                     return false;
@@ -383,7 +383,7 @@ namespace FwuInterface
                                     preconditionStatus = PreconditionStatusCode.CradleNotPresent;
                                     if (ProgressChanged != null)
                                     {
-                                        ProgressChanged(0, 0, true, "Region not found in build vector");
+                                        ProgressChanged(0, FirmwareUpdateProgressStatus.ReportStatus, true, "Region not found in build vector");
                                     }
                                     Cleanup();
                                     return false;
@@ -434,7 +434,7 @@ namespace FwuInterface
                                 preconditionStatus = PreconditionStatusCode.MissingInformationInFirmwareFile;
                                 if (ProgressChanged != null)
                                 {
-                                    ProgressChanged(0, 0, true, "Missing information in firmware file");
+                                    ProgressChanged(0, FirmwareUpdateProgressStatus.ReportStatus, true, "Missing information in firmware file");
                                 }
                                 Cleanup();
                                 return false;
@@ -447,7 +447,7 @@ namespace FwuInterface
                             preconditionStatus = PreconditionStatusCode.UnknownDfuMode;
                             if (ProgressChanged != null)
                             {
-                                ProgressChanged(0, 0, true, "Unknown firmware update mode PID");
+                                ProgressChanged(0, FirmwareUpdateProgressStatus.ReportStatus, true, "Unknown firmware update mode PID");
                             }
                             Cleanup();
                             return false;
@@ -460,7 +460,7 @@ namespace FwuInterface
                 preconditionStatus = PreconditionStatusCode.MissingInformationInFirmwareFile;
                 if (ProgressChanged != null)
                 {
-                    ProgressChanged(0, 0, true, "Missing file in build vector");
+                    ProgressChanged(0, FirmwareUpdateProgressStatus.ReportStatus, true, "Missing file in build vector");
                 }
                 Cleanup();
                 return false;
