@@ -798,10 +798,10 @@ namespace FwuInterface
                         // to the stage's base. For example, with overallProgress 33 and percent
                         // 60, the value is 33 + 60/3 = 53 (integer division). Math.Max keeps the
                         // bar from moving backwards when a later phase restarts its percent at 0.
-                        int step = Math.Max(lastProgressPercent, overallProgress + (percent / totalDownloads));
-                        lastProgressPercent = step;
+                        int progressPercent = Math.Max(lastProgressPercent, overallProgress + (percent / totalDownloads));
+                        lastProgressPercent = progressPercent;
                         RaiseProgressChanged(
-                            step,
+                            progressPercent,
                             FirmwareUpdateProgressStatus.Downloading,
                             false,
                             "Writing " + currentTargetName);

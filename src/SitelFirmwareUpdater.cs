@@ -936,8 +936,7 @@ namespace FwuInterface
                                         // reports exactly the two bytes 0 and 12.
                                         if ((deviceCradleFirmwareVersionBytes.Length == 2) && (deviceCradleFirmwareVersionBytes[0] == 0) && (deviceCradleFirmwareVersionBytes[1] == 12))
                                         {
-                                            BuildVectorInfo.FirmwareInfo bluecoreInfo;
-                                            bluecoreInfo = buildVector.FirmwareFiles[BuildVectorInfo.TargetID.Bluecore];
+                                            BuildVectorInfo.FirmwareInfo bluecoreInfo = buildVector.FirmwareFiles[BuildVectorInfo.TargetID.Bluecore];
                                             // An unreadable device version forces the update. If
                                             // the package entry is null in that case, the Filename
                                             // access below throws and the catch below ignores it.
@@ -1307,8 +1306,7 @@ namespace FwuInterface
 
                         if (ProgressChanged != null)
                         {
-                            int tmp = Math.Max(lastProgressPercent, overallProgress);
-                            lastProgressPercent = tmp;
+                            lastProgressPercent = Math.Max(lastProgressPercent, overallProgress);
 
                             ProgressChanged(
                                 overallProgress,
@@ -1417,10 +1415,10 @@ namespace FwuInterface
                         // overallProgress 25 and percent 60 this gives 25 + 15 = 40. Math.Max
                         // keeps the reported value from moving backwards when a phase restarts at
                         // a low percent.
-                        int tmp = Math.Max(lastProgressPercent, overallProgress + (percent / totalDownloads));
-                        lastProgressPercent = tmp;
+                        int progressPercent = Math.Max(lastProgressPercent, overallProgress + (percent / totalDownloads));
+                        lastProgressPercent = progressPercent;
 
-                        ProgressChanged(tmp, FirmwareUpdateProgressStatus.UpdateInProgress, false, "Checking " + currentTargetName);
+                        ProgressChanged(progressPercent, FirmwareUpdateProgressStatus.UpdateInProgress, false, "Checking " + currentTargetName);
                     }
 
                     if (percent == 100)
@@ -1447,10 +1445,10 @@ namespace FwuInterface
 
                     if (ProgressChanged != null)
                     {
-                        int tmp = Math.Max(lastProgressPercent, overallProgress + (percent / totalDownloads));
-                        lastProgressPercent = tmp;
+                        int progressPercent = Math.Max(lastProgressPercent, overallProgress + (percent / totalDownloads));
+                        lastProgressPercent = progressPercent;
 
-                        ProgressChanged(tmp, FirmwareUpdateProgressStatus.UpdateInProgress, false, "Writing " + currentTargetName);
+                        ProgressChanged(progressPercent, FirmwareUpdateProgressStatus.UpdateInProgress, false, "Writing " + currentTargetName);
                     }
                     break;
 
@@ -1463,10 +1461,10 @@ namespace FwuInterface
 
                     if (ProgressChanged != null)
                     {
-                        int tmp = Math.Max(lastProgressPercent, overallProgress + (percent / totalDownloads));
-                        lastProgressPercent = tmp;
+                        int progressPercent = Math.Max(lastProgressPercent, overallProgress + (percent / totalDownloads));
+                        lastProgressPercent = progressPercent;
 
-                        ProgressChanged(tmp, FirmwareUpdateProgressStatus.UpdateInProgress, false, "Verifying " + currentTargetName);
+                        ProgressChanged(progressPercent, FirmwareUpdateProgressStatus.UpdateInProgress, false, "Verifying " + currentTargetName);
                     }
 
                     if (percent == 100)
